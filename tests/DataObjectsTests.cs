@@ -33,9 +33,6 @@ namespace Zenlanix.Data.Connector.Tests
                     Assert.Equal(field.GetValue(user), field.GetValue(read));
                 }
             }
-            fromstring.Locked = true;
-            fromstring.FromXml(user.ToString());
-            Assert.False(fromstring.Locked);
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace Zenlanix.ServiceModel
         /// </summary>
         public FIDataTable(DataTable table)
         {
-            this.Table = table.Copy();
+            this.Table = table;
         }
 
         /// <summary>

@@ -17,6 +17,7 @@ namespace AgentHub
 
             Hub hub = new Hub(args[0]);
             hub.Start(args.Skip(1).ToArray());
+            Console.CancelKeyPress += (sender, e) => hub.Dispose();
             Console.WriteLine("AgentHub stand-in listening on " + string.Join(" ", args.Skip(1)));
             Thread.Sleep(Timeout.Infinite);
             return 0;
