@@ -70,6 +70,7 @@ namespace Zenlanix.Data.Connector.Tests
                 Assert.Equal("Demo Co", agents[0].OrganizationName);
                 Assert.Equal("Sample agent", agents[0].Notes);
             }
+            Assert.False(ServicePointManager.SecurityProtocol.HasFlag(SecurityProtocolType.Ssl3));
         }
 
         [Fact]

@@ -184,9 +184,11 @@ namespace Zenlanix.Data.Connector.Client
                 request.Timeout = timeout * 1000;
             request.ContentLength = senddata.Length;
 
+            DateTime deadline = DateTime.UtcNow.AddMilliseconds(request.Timeout);
             IAsyncResult asyncresult = request.BeginGetRequestStream(null, null);
             while (!asyncresult.IsCompleted)
             {
+                AbortOnTimeout(request, deadline);
                 System.Threading.Thread.Sleep(10);
             }
 
@@ -196,6 +198,7 @@ namespace Zenlanix.Data.Connector.Client
                 IAsyncResult writeasyncresult = stream.BeginWrite(senddata, 0, senddata.Length, null, null);
                 while (!writeasyncresult.IsCompleted)
                 {
+                    AbortOnTimeout(request, deadline);
                     System.Threading.Thread.Sleep(10);
                 }
 
@@ -206,9 +209,22 @@ namespace Zenlanix.Data.Connector.Client
             IAsyncResult getresponseasyncresult = request.BeginGetResponse(null, null);
             while (!getresponseasyncresult.IsCompleted)
             {
+                AbortOnTimeout(request, deadline);
                 System.Threading.Thread.Sleep(10);
             }
             return ReadServerResponseData((HttpWebResponse)request.EndGetResponse(getresponseasyncresult), key, iv);
+        }
+
+        /// <summary>
+        /// HttpWebRequest.Timeout does not apply to Begin/End calls: abort the request once it has passed
+        /// </summary>
+        private static void AbortOnTimeout(HttpWebRequest request, DateTime deadline)
+        {
+            if (DateTime.UtcNow < deadline)
+                return;
+
+            request.Abort();
+            throw new WebException("The operation has timed out.", WebExceptionStatus.Timeout);
         }
 
         private static byte[] Invoke(string url, string companyid, string clienttoken, int timeout, byte[] buffer)
@@ -359,7 +375,10 @@ namespace Zenlanix.Data.Connector.Client
             }
 
             lastquerytime_utc = result.AsofTime_UTC;
-            return result.FileInfo;
+            FIFileData fileinfo = result.FileInfo;
+            result.Dispose();
+
+            return fileinfo;
         }
 
         public DataTable GetDatatable(string agentid, string agentaccesstoken, string dbconnectionid, string sql, bool allowcache, bool istwophaseexec, out DateTime lastquerytime_utc, out DataTable schematable)
@@ -423,6 +442,7 @@ namespace Zenlanix.Data.Connector.Client
 
 
             DataTable dt = FIDbAccess.ConvertDataTable(result.ResultTable);
+            result.Dispose();
             List<KeyValuePair<string, string>> names = new List<KeyValuePair<string, string>>(dt.Rows.Count);
             foreach (DataRow dr in dt.Rows)
             {
@@ -501,6 +521,7 @@ namespace Zenlanix.Data.Connector.Client
                 return null;
 
             DataTable dt = FIDbAccess.ConvertDataTable(result.ResultTable);
+            result.Dispose();
             if (dt.Rows.Count == 0)
                 return null;
 
@@ -528,6 +549,7 @@ namespace Zenlanix.Data.Connector.Client
                 return new LdapUserInfo[0];
 
             DataTable dt = FIDbAccess.ConvertDataTable(result.ResultTable);
+            result.Dispose();
             if (dt.Rows.Count == 0)
                 return new LdapUserInfo[0];
 

@@ -12,7 +12,7 @@ namespace Zenlanix.Data.Connector.Client
             ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(IgnoreCertificateErrors);
             ServicePointManager.DefaultConnectionLimit = 100000;
             ServicePointManager.MaxServicePoints = 100000;
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
         }
 
         private static bool IgnoreCertificateErrors(object sender,
