@@ -19,6 +19,7 @@ namespace Zenlanix.Data.Connector.Tests
     {
         public readonly AgentHub.Hub Hub;
         public readonly string Address1, Address2;
+        public static readonly string Sample = Path.Combine(Path.GetDirectoryName(typeof(HubFixture).Assembly.Location), "sample");
 
         public static string FreeAddress()
         {
@@ -33,7 +34,7 @@ namespace Zenlanix.Data.Connector.Tests
         {
             Address1 = FreeAddress();
             Address2 = FreeAddress();
-            Hub = new AgentHub.Hub(Path.Combine(Path.GetDirectoryName(typeof(HubFixture).Assembly.Location), "sample", "hub.xml"));
+            Hub = new AgentHub.Hub(Path.Combine(Sample, "hub.xml"));
             Hub.Start(Address1, Address2);
         }
 
@@ -141,7 +142,7 @@ namespace Zenlanix.Data.Connector.Tests
         {
             DateTime time;
             FIFileData file = _Connector.DownloadFile("agent1", "agent1-token", "reports", "sales.csv", false, out time);
-            string path = Path.Combine(Path.GetDirectoryName(typeof(HubFixture).Assembly.Location), "sample", "files", "sales.csv");
+            string path = Path.Combine(HubFixture.Sample, "files", "sales.csv");
             Assert.Equal(File.ReadAllBytes(path), file.Data);
             Assert.Equal("sales.csv", file.Name);
             Assert.Equal("Excel", file.ConnectionType);
