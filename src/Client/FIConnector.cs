@@ -159,7 +159,7 @@ namespace Zenlanix.Data.Connector.Client
             HttpServicePoint.Init();
         }
 
-        private static byte[] InvokeAsync_(string url, string companyid, string clienttoken, int timeout, byte[] buffer)
+        private static byte[] InvokeAsync(string url, string companyid, string clienttoken, int timeout, byte[] buffer)
         {
             byte[] key = null;
             byte[] iv = null;
@@ -259,7 +259,7 @@ namespace Zenlanix.Data.Connector.Client
         public Zenlanix.Data.Connector.DataObjects.QueryResult InvokeAgent(Zenlanix.Data.Connector.DataObjects.QueryCommand cmd)
         {
             byte[] buffer = cmd.ToArray();
-            byte[] resultbuffer = FIConnector.InvokeAsync_(this.QueryUrl, this.CompanyID, this.AccessToken, this.Timeout, buffer);
+            byte[] resultbuffer = FIConnector.InvokeAsync(this.QueryUrl, this.CompanyID, this.AccessToken, this.Timeout, buffer);
 
             Zenlanix.Data.Connector.DataObjects.QueryResult result = new Zenlanix.Data.Connector.DataObjects.QueryResult();
             result.FromBuffer(resultbuffer);
