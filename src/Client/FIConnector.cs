@@ -256,12 +256,12 @@ namespace Zenlanix.Data.Connector.Client
         /// </summary>
         /// <param name="cmd">命令</param>
         /// <returns>查询结果</returns>
-        public Zenlanix.Data.Connector.DataObjects.QueryResult InvokeAgent(Zenlanix.Data.Connector.DataObjects.QueryCommand cmd)
+        public QueryResult InvokeAgent(QueryCommand cmd)
         {
             byte[] buffer = cmd.ToArray();
             byte[] resultbuffer = FIConnector.InvokeAsync(this.QueryUrl, this.CompanyID, this.AccessToken, this.Timeout, buffer);
 
-            Zenlanix.Data.Connector.DataObjects.QueryResult result = new Zenlanix.Data.Connector.DataObjects.QueryResult();
+            QueryResult result = new QueryResult();
             result.FromBuffer(resultbuffer);
 
             
@@ -282,7 +282,7 @@ namespace Zenlanix.Data.Connector.Client
             }
         }
 
-        private static Random _Random = new System.Random();
+        private static Random _Random = new Random();
 
         private string QueryUrl
         {
@@ -308,7 +308,7 @@ namespace Zenlanix.Data.Connector.Client
         /// <returns>查询结果</returns>
         public DataTable GetDatatable(QueryCommand cmd, out DateTime lastquerytime_utc)
         {
-            Zenlanix.Data.Connector.DataObjects.QueryResult result = InvokeAgent(cmd);
+            QueryResult result = InvokeAgent(cmd);
             if (result.ErrorCode != 0)
             {
                 throw new FIException((uint)result.ErrorCode, result.ErrorMessage);
@@ -325,7 +325,7 @@ namespace Zenlanix.Data.Connector.Client
         {
             schematable = null;
             cmd.Reserve = "IncludeSchemaTable";
-            Zenlanix.Data.Connector.DataObjects.QueryResult result = this.InvokeAgent(cmd);
+            QueryResult result = this.InvokeAgent(cmd);
             if (result.ErrorCode != 0)
             {
                 throw new FIException((uint)result.ErrorCode, result.ErrorMessage);
@@ -368,7 +368,7 @@ namespace Zenlanix.Data.Connector.Client
             cmd.Command = doc.InnerXml;
             cmd.AllowCache = allowcache;
     
-            Zenlanix.Data.Connector.DataObjects.QueryResult result = this.InvokeAgent(cmd);
+            QueryResult result = this.InvokeAgent(cmd);
             if (result.ErrorCode != 0)
             {
                 throw new FIException((uint)result.ErrorCode, result.ErrorMessage);
@@ -430,7 +430,7 @@ namespace Zenlanix.Data.Connector.Client
             cmd.DbConnectionID = dbconnectionid;
             cmd.Command = "_GetDbObjects_";
             cmd.AllowCache = true;    // 允许使用缓存
-            Zenlanix.Data.Connector.DataObjects.QueryResult result = InvokeAgent(cmd);
+            QueryResult result = InvokeAgent(cmd);
 
             if (result.ErrorCode != 0)
             {
@@ -478,7 +478,7 @@ namespace Zenlanix.Data.Connector.Client
             cmd.Reserve = tablename;
             cmd.AllowCache = true;    // 允许使用缓存
 
-            Zenlanix.Data.Connector.DataObjects.QueryResult result = InvokeAgent(cmd);
+            QueryResult result = InvokeAgent(cmd);
 
             if (result.ErrorCode != 0)
             {
@@ -553,7 +553,7 @@ namespace Zenlanix.Data.Connector.Client
             if (dt.Rows.Count == 0)
                 return new LdapUserInfo[0];
 
-            System.Collections.Generic.List<LdapUserInfo> li = new System.Collections.Generic.List<LdapUserInfo>();
+            List<LdapUserInfo> li = new List<LdapUserInfo>();
             foreach (DataRow dr in dt.Rows)
             {
                 li.Add(FIConnector.ConvertToLdapUserInfo(dr));
