@@ -9,13 +9,13 @@ namespace Zenlanix.Data.Connector.Client
     {
         public static void Init()
         {
-            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(IgnoreCertificateErrors);
+            ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
             ServicePointManager.DefaultConnectionLimit = 100000;
             ServicePointManager.MaxServicePoints = 100000;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
         }
 
-        private static bool IgnoreCertificateErrors(object sender,
+        private static bool ValidateServerCertificate(object sender,
         X509Certificate cert, X509Chain chain,
         SslPolicyErrors err)
         {
